@@ -106,7 +106,7 @@ namespace PeterO {
     private static int ParseXmlPositiveInt(XmlTextReader reader, string attribute, string xmlFileName) {
       int value = 0;
       try {
-        value = XmlConvert.ToInt32(reader[attribute]);
+        value = XmlConvert.ToInt32(reader[attribute] ?? String.Empty);
         if (value < 0) {
           Console.WriteLine("Parse error in {0}, line {1}: '{2}' is not a positive number", xmlFileName, reader.LineNumber, attribute);
           Environment.Exit(1);

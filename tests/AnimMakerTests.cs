@@ -121,6 +121,7 @@ namespace PeterO {
     [Theory]
     [InlineData("x=\"a\" y=\"0\" width=\"2\" height=\"2\"", "x")]
     [InlineData("x=\"0\" y=\"-1\" width=\"2\" height=\"2\"", "y")]
+    [InlineData("x=\"0\" width=\"2\" height=\"2\"", "y")]
     public void UnreadableRegionIsAParseError(string region, string attribute) {
       this.Run("in.xml", "<animations><animation name=\"out.png\">\n" +
         "<pattern filename=\"sheet.png\" " + region + "/></animation></animations>");
