@@ -174,8 +174,10 @@ namespace PeterO {
         }
       } catch (XmlException e) {
         Console.WriteLine("Error in the XML file ({0}): {1}", xmlFileName, e.Message);
+        Environment.Exit(1);
       } catch (IOException e) {
         Console.WriteLine("I/O Error ({0}): {1}", xmlFileName, e.Message);
+        Environment.Exit(1);
       } finally {
         reader.Close();
       }

@@ -131,14 +131,15 @@ namespace PeterO {
     }
 
     [Fact]
-    public void OtherRootWritesNothingAndMalformedXmlKeepsEarlierAnimations() {
+    public void OtherRootWritesNothingAndMalformedXmlEndsWithExitCode1() {
       this.Run("in.xml", "<sprites><animation name=\"out.png\">" + Region + "</animation></sprites>");
       Assert.Equal(0, this.exitCode);
       Assert.False(File.Exists(Path.Combine(this.dir, "out.png")));
       this.Run("in.xml", "<animations><animation name=\"first.png\">" + Region + "</animation>" +
         "<animation name=\"second.png\"><pattern filename=\"sheet.png\"></animation></animations>");
+      Assert.Equal(1, this.exitCode);
       Assert.Contains("Error in the XML file (in.xml)", this.output);
-      Assert.True(File.Exists(Path.Combine(this.dir, "first.png")));
+      Assert.False(File.Exists(Path.Combine(this.dir, "first.png")));
     }
   }
 }
