@@ -221,18 +221,18 @@ namespace PeterO {
         foreach (Animation ani in anims) {
           int x = 0;
           int y = 0;
-          int width = ani.Frames.Count;
+          int frameCount = ani.Frames.Count;
           int curwidth = 192 * 5;
           // One 192-pixel row per five frames, rounding up, so 6 frames give 2 rows (384 pixels).
           // An animation with no frames still gets one blank row, since a zero-height bitmap
           // cannot be created.
-          int height = (width == 0) ? 192 : (((width - 1) / 5) + 1) * 192;
+          int height = (frameCount == 0) ? 192 : (((frameCount - 1) / 5) + 1) * 192;
           using (Bitmap bmp = new Bitmap(curwidth, height)) {
             using (Graphics g = Graphics.FromImage(bmp)) {
               // Nearest-neighbour keeps the doubled pixels as hard 2x2 blocks instead of blurring
               // them.
               g.InterpolationMode = InterpolationMode.NearestNeighbor;
-              for (int i = 0; i < width; i++) {
+              for (int i = 0; i < frameCount; i++) {
                 Frame f = ani.Frames[i];
                 // A missing source file leaves its cell blank, and the frame keeps its grid
                 // position.
