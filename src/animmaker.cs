@@ -63,17 +63,15 @@ namespace PeterO {
     public Image LoadImage(string key) {
       WeakReference wr;
       if (this.weakrefs.TryGetValue(key, out wr)) {
-        Image image;
-        image = wr.Target as Image;
+        Image image = wr.Target as Image;
         if (image != null) {
           return image;
         }
       }
-      Image bitmap;
-      bitmap = System.Drawing.Image.FromFile(key);
+      Image bitmap = Image.FromFile(key);
       // Images without an alpha channel get a transparency key taken from the top-left pixel.
       // Images that already carry alpha are used unchanged.
-      if(!System.Drawing.Image.IsAlphaPixelFormat(bitmap.PixelFormat)){
+      if(!Image.IsAlphaPixelFormat(bitmap.PixelFormat)){
       // Make pixels of the top-leftmost pixel's color transparent
         Bitmap sourceBitmap = new Bitmap(bitmap);
         sourceBitmap.MakeTransparent(sourceBitmap.GetPixel(0, 0));
@@ -252,7 +250,7 @@ namespace PeterO {
                 // neighbouring cells.
                 g.DrawImage(img, new Rectangle(
           x - r.Width + 96, y - r.Height + 96,
-          r.Width * 2, r.Height * 2), new Rectangle(r.X, r.Y, r.Width, r.Height),
+          r.Width * 2, r.Height * 2), r,
            GraphicsUnit.Pixel);
               }
               // Saving goes by the output name's path. Where it does not give a format, the
